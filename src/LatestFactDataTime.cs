@@ -91,7 +91,7 @@ namespace QuavoVel
          }
 
          var assemblyDirectoryPath = new FileInfo(Assembly.GetEntryAssembly().Location).Directory.ToString();
-         configurationPath = assemblyDirectoryPath + "\\EPBatchFacility.xml";
+         configurationPath = Path.Combine(assemblyDirectoryPath, "EPBatchFacility.xml");
       }
 
       static bool IsIdentifier(string name)
