@@ -148,7 +148,8 @@ namespace QuavoVel
             {
                command.CommandText = "SELECT MIN(c.id) FROM   bembrrel4 a,        bembr4 b,        bembr4 c WHERE  a.ancestor_member_tech_key = b.member_tech_key        AND a.descendent_distance_from_core = 0        AND c.member_tech_key = a.descendent_member_tech_key        AND b.a5 = (SELECT Max(B.startdate)                    FROM   " + tableName + " A,                           pf_sys_time_allmembs B                    WHERE  A." + timeColumn + " = B.memb_key)";
                var value = command.ExecuteScalar();
-               if (value != null)
+               // MIN gives a database null when the subquery matches no member.
+               if (value != null && value != DBNull.Value)
                {
                   factDataTime = value.ToString();
                   result = (int)ReturnCode.REQUEST_COMPLETED;

@@ -48,7 +48,7 @@ namespace QuavoVel.Tests
       public void MemberLookupPrintsTheIdOfTheNewestFactRowsTimeMember()
       {
          var database = MakeDatabase(
-            "CREATE TABLE sales_ftf (time_key INTEGER); INSERT INTO sales_ftf VALUES (1), (2);" +
+            "CREATE TABLE sales_ftf (time_key INTEGER); INSERT INTO sales_ftf VALUES (1), (2); CREATE TABLE empty_ftf (time_key INTEGER);" +
             "CREATE TABLE pf_sys_time_allmembs (memb_key INTEGER, startdate TEXT);" +
             "INSERT INTO pf_sys_time_allmembs VALUES (1, '2026-01-01'), (2, '2026-02-01'), (3, '2026-03-01');" +
             "CREATE TABLE bembr4 (member_tech_key INTEGER, a5 TEXT, id TEXT);" +
@@ -57,6 +57,7 @@ namespace QuavoVel.Tests
             "INSERT INTO bembrrel4 VALUES (10, 11, 0), (20, 21, 0), (20, 22, 1);");
 
          Assert.Equal((9000, "M202602"), RunMain("batch", database, "sales_ftf", "time_key"));
+         Assert.Equal((-9001, "Cannot determine latest fact data time for table:column [EMPTY_FTF:TIME_KEY]"), RunMain("batch", database, "empty_ftf", "time_key"));
       }
 
       [Fact]
